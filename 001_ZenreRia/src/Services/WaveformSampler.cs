@@ -118,3 +118,8 @@ public static class WaveformSampler
         catch { return null; }
     }
 }
+
+/// <summary>
+/// Peaks are normalized to 0..1; Duration is in seconds of decoded audio.
+/// </summary>
+public sealed record WaveformSample(float[] Peaks, double Duration);

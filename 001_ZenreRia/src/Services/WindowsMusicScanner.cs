@@ -113,19 +113,19 @@ public static class WindowsMusicScanner
     private static string SafeTrim(string? value) => (value ?? string.Empty).Trim();
 
     /// <summary>
-    /// Every file-level failure maps to FileMissing. The decode probe waits at least one second
+    /// Every file-level failure maps to Missing. The decode probe waits at least one second
     /// whatever timeout is passed.
     /// </summary>
     public static async Task<SongHealth> CheckHealthAsync(string path, double timeoutSeconds = 8)
     {
-        if (string.IsNullOrWhiteSpace(path)) return SongHealth.FileMissing;
+        if (string.IsNullOrWhiteSpace(path)) return SongHealth.Missing;
 
         try
         {
             var fileInfo = new FileInfo(path);
-            if (!fileInfo.Exists) return SongHealth.FileMissing;
-            if ((fileInfo.Attributes & FileAttributes.Directory) != 0) return SongHealth.FileMissing;
-            if (fileInfo.Length <= 0) return SongHealth.FileMissing;
+            if (!fileInfo.Exists) return SongHealth.Missing;
+            if ((fileInfo.Attributes & FileAttributes.Directory) != 0) return SongHealth.Missing;
+            if (fileInfo.Length <= 0) return SongHealth.Missing;
             // ReadWrite sharing lets the open succeed even while another process is writing the
             // file.
             using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -135,14 +135,14 @@ public static class WindowsMusicScanner
         }
         catch
         {
-            return SongHealth.FileMissing;
+            return SongHealth.Missing;
         }
 
         var decodeTask = Task.Run(() => DecodeProbe(path));
         var completed = await Task.WhenAny(decodeTask, Task.Delay(TimeSpan.FromSeconds(Math.Max(1, timeoutSeconds))))
             .ConfigureAwait(false);
         // On timeout the probe task is left running and its result is discarded.
-        if (completed != decodeTask) return SongHealth.Timeout;
+        if (completed != decodeTask) return SongHealth.Unknown;
         return await decodeTask.ConfigureAwait(false);
     }
 
@@ -151,17 +151,17 @@ public static class WindowsMusicScanner
         try
         {
             using var reader = new MediaFoundationReader(path);
-            if (!double.IsFinite(reader.TotalTime.TotalSeconds) || reader.TotalTime.TotalSeconds <= 0) return SongHealth.DecoderFailed;
+            if (!double.IsFinite(reader.TotalTime.TotalSeconds) || reader.TotalTime.TotalSeconds <= 0) return SongHealth.Broken;
             var format = reader.WaveFormat;
-            if (format.SampleRate <= 0 || format.Channels <= 0) return SongHealth.DecoderFailed;
+            if (format.SampleRate <= 0 || format.Channels <= 0) return SongHealth.Broken;
             // At least four blocks or 16,384 bytes. Any bytes decoded count as playable.
             var buffer = new byte[Math.Max(format.BlockAlign, 4096) * 4];
             var read = reader.Read(buffer, 0, buffer.Length);
-            return read > 0 ? SongHealth.Ok : SongHealth.DecoderFailed;
+            return read > 0 ? SongHealth.Ok : SongHealth.Broken;
         }
         catch
         {
-            return SongHealth.DecoderFailed;
+            return SongHealth.Broken;
         }
     }
 }

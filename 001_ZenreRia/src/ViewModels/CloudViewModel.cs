@@ -491,7 +491,7 @@ public sealed class CloudViewModel : BindableBase
             {
                 throw new InvalidOperationException("云端还没有这首歌，请先备份后再同步到本机");
             }
-            var path = await _client.DownloadToCloudLibraryAsync(cloud.FileSha256, cloud.FileExt, title: song.ShownTitle, byteCount: cloud.FileSize);
+            var path = await _client.DownloadToCloudLibraryAsync(cloud.FileSha256, cloud.FileExt, title: song.ShownTitle, expectedBytes: cloud.FileSize);
             _library.AttachCloudFile(song.Id, path);
             _dialog.Toast($"歌曲「{song.ShownTitle}」已从云端下载到本机");
         }
@@ -767,7 +767,7 @@ public sealed class CloudViewModel : BindableBase
             var ext = song.FileExt!;
             var title = string.IsNullOrEmpty(song.DisplayTitle) ? song.Title : song.DisplayTitle;
             var fileProgress = FileProgress(index, total, action, title, start, span);
-            result[sha] = await _client.DownloadToCloudLibraryAsync(sha, ext, progress: fileProgress, title: title, byteCount: song.FileSize);
+            result[sha] = await _client.DownloadToCloudLibraryAsync(sha, ext, progress: fileProgress, title: title, expectedBytes: song.FileSize);
         }
         // Even when every file was already local, the bar still reaches the end of this phase.
         if (total == 0) ReportProgress("无需下载", "歌曲文件已在本机", start + span);

@@ -401,9 +401,9 @@ public sealed class LibraryViewModel : BindableBase
                 song.Available = File.Exists(song.FilePath);
                 if (!song.Available)
                 {
-                    song.Health = SongHealth.MissingOnDisk;
+                    song.Health = SongHealth.Missing;
                 }
-                else if (song.Health == SongHealth.MissingOnDisk)
+                else if (song.Health == SongHealth.Missing)
                 {
                     // 之前在盘上消失、现在文件又存在 ⇒ 回到未检查状态，等显式体检。
                     song.Health = SongHealth.Unknown;
@@ -545,7 +545,7 @@ public sealed class LibraryViewModel : BindableBase
         if (song is null) return;
         song.FilePath = PathOps.Normalize(filePath);
         song.Available = File.Exists(song.FilePath);
-        song.Health = song.Available ? SongHealth.Ok : SongHealth.MissingOnDisk;
+        song.Health = song.Available ? SongHealth.Ok : SongHealth.Missing;
         PersistSongs();
         RefreshMainArea();
     }
@@ -597,7 +597,7 @@ public sealed class LibraryViewModel : BindableBase
                     else if (File.Exists(path))
                     {
                         // Dropped files are imported regardless of extension.
-                        var track = WindowsMusicScanner.Inspect(path, verifyFormat: false);
+                        var track = WindowsMusicScanner.Inspect(path, enforceMinimumDuration: false);
                         if (track is not null) tracks.Add(track);
                         else skip++;
                     }
@@ -696,7 +696,7 @@ public sealed class LibraryViewModel : BindableBase
             }
             else if (File.Exists(path))
             {
-                var track = WindowsMusicScanner.Inspect(path, verifyFormat: false);
+                var track = WindowsMusicScanner.Inspect(path, enforceMinimumDuration: false);
                 if (track is not null) fresh.Add(track);
             }
         }
@@ -1098,10 +1098,10 @@ public sealed class LibraryViewModel : BindableBase
             if (!results.TryGetValue(id, out var health)) continue;
             switch (health)
             {
-                case SongHealth.MissingOnDisk:
+                case SongHealth.Missing:
                     if (_songs.FirstOrDefault(s => s.Id == id) is { } missingSong) missing.Add(missingSong);
                     break;
-                case SongHealth.InvalidMedia:
+                case SongHealth.Broken:
                     if (_songs.FirstOrDefault(s => s.Id == id) is { } invalidSong) invalid.Add(invalidSong);
                     break;
                 case SongHealth.Ok:
@@ -1122,7 +1122,7 @@ public sealed class LibraryViewModel : BindableBase
         if (song is null) return;
         song.Health = health;
         // InvalidMedia and Unknown leave Available as it was.
-        if (health == SongHealth.MissingOnDisk) song.Available = false;
+        if (health == SongHealth.Missing) song.Available = false;
         else if (health == SongHealth.Ok) song.Available = true;
     }
 
@@ -1222,7 +1222,7 @@ public sealed class LibraryViewModel : BindableBase
         // A NaN, infinite or out-of-range volume falls back to 1, and an undefined repeat mode
         // falls back to All.
         _player.Volume = double.IsFinite(state.Volume) && state.Volume is >= 0 and <= 1 ? state.Volume : 1;
-        var mode = (RepeatMode)(Enum.IsDefined(typeof(RepeatMode), state.RepeatMode) ? state.RepeatMode : (int)RepeatMode.All);
+        var mode = (RepeatMode)(Enum.IsDefined(typeof(RepeatMode), state.RepeatMode) ? state.RepeatMode : (int)RepeatMode.ListLoop);
         _player.SetInitialMode(mode);
 
         // A playlist that no longer exists is ignored, which leaves all songs selected.

@@ -25,7 +25,7 @@ public sealed class PlayerViewModel : BindableBase
     private double _playbackTime;
     private double _playbackDuration;
     private double _volume = 1d;            // 0...1，对应 AudioService.volume
-    private RepeatMode _mode = RepeatMode.List;
+    private RepeatMode _mode = RepeatMode.ListLoop;
 
     public PlayerViewModel(AudioPlaybackService audio)
     {
@@ -234,6 +234,8 @@ public sealed class PlayerViewModel : BindableBase
 
     private readonly Dictionary<Guid, int> _pitchBySong = new();
 
+    private int _restorePositionMs;
+
     private void ApplyPitchFor(Song song) => _audio.SetPitchSemitones(GetPitch(song.Id));
 
     public void SetInitialMode(RepeatMode mode)
@@ -250,6 +252,7 @@ public sealed class PlayerViewModel : BindableBase
     public void Restore(Song song, int positionMs, IReadOnlyList<Song> context)
     {
         var action = _queue.Restore(song, positionMs, context);
+        _restorePositionMs = positionMs;
         // startPlaying false loads bindings and media controls without starting audio.
         ApplyPlayAction(action, startPlaying: false);
     }
@@ -399,7 +402,7 @@ public sealed class PlayerViewModel : BindableBase
                 {
                     Artwork = ArtworkService.ReadArtwork(song2.FilePath);
                     ApplyPitchFor(song2);
-                    var loaded = await _audio.LoadAndShowAsync(SongToCore(song2), 0);
+                    var loaded = await _audio.LoadAndShowAsync(SongToCore(song2), _restorePositionMs);
                     if (!loaded)
                     {
                         // IsPlaying ends false whether or not the load succeeds.

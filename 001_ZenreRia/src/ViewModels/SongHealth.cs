@@ -113,7 +113,7 @@ public sealed class SongHealthNotice
     {
         SongHealth.Ok => $"「{Title}」可正常播放",
         SongHealth.Missing => $"「{Title}」文件已不在原位置",
-        SongHealth.Invalid => $"「{Title}」文件可能已损坏（无法解码）",
+        SongHealth.Broken => $"「{Title}」文件可能已损坏（无法解码）",
         _ => $"「{Title}」暂时无法判定（可能位于网络位置）",
     };
 

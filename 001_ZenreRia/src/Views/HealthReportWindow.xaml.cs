@@ -128,6 +128,8 @@ public partial class HealthReportWindow : Window
     {
         AppServices.Library.RemoveFromCurrentListOrLibrary(song.Id);
         StatusText.Text = $"已移除「{song.ShownTitle}」";
+        _report.Missing.Remove(song);
+        _report.Broken.Remove(song);
         Render();
     }
 

@@ -95,9 +95,8 @@ public sealed class StoreWindow : CloudWebWindow
 
     protected override void OnSessionChanged(CloudSessionChangedEventArgs e)
     {
-        // Only refresh and token-change notices affect the store page.
-        if (e.Kind is not (CloudSessionChangeKind.Refreshed or CloudSessionChangeKind.TokenChanged))
-            return;
+        // Only notices that change the token (refresh, login, logout) affect the store page.
+        if (!e.TokenChanged) return;
         // 2 秒内的重复会话通知只处理一次，避免反复重载购物页。
         var now = DateTime.UtcNow;
         if ((now - _lastSessionSyncHandled).TotalSeconds < 2)
