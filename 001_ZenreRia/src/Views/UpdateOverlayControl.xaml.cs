@@ -27,7 +27,7 @@ public partial class UpdateOverlayControl : UserControl
         // Returns before the panel is shown while services are not ready.
         if (!AppServices.Initialized) return;
 
-        Visibility = Visibility.Visible;
+        if (!silentIfLatest) Visibility = Visibility.Visible;
         _checking = true;
         // Every section is hidden first so leftovers from an earlier check or download do not stay
         // visible.
@@ -62,6 +62,7 @@ public partial class UpdateOverlayControl : UserControl
                     UpdateInfoPanel.Visibility = Visibility.Visible;
                     StatusText.Text = "下载后可立即重启安装。";
                     DownloadBtn.Visibility = Visibility.Visible;
+                    Visibility = Visibility.Visible;
                     break;
 
                 case UpdateOutcome.Latest:
