@@ -250,14 +250,9 @@ public partial class MainWindow : Window
     {
         switch (e.PropertyName)
         {
+            // Every refresh of the main area ends by setting a new FlatSongs list.
             case nameof(LibraryViewModel.FlatSongs):
-            case nameof(LibraryViewModel.BrowserSongs):
-            case nameof(LibraryViewModel.BrowserFolders):
                 Dispatcher.BeginInvoke(RefreshSongs);
-                break;
-            case nameof(LibraryViewModel.SelectedPlaylist):
-            case nameof(LibraryViewModel.Breadcrumb):
-                Dispatcher.BeginInvoke(RefreshHeader);
                 break;
             case nameof(LibraryViewModel.HealthReport):
                 if (Library.HealthReport is { } report)
