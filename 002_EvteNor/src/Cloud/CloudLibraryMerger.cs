@@ -50,7 +50,6 @@ public sealed class CloudLibraryMerger
                 };
                 Apply(song, cloud);
                 song.Available = _fs.FileExists(song.FilePath);
-                song.NormalizeHealthFromAvailability();
                 songs.Add(song);
                 byId[id] = song;
             }
