@@ -1121,7 +1121,7 @@ public sealed class LibraryViewModel : BindableBase
         var song = _songs.FirstOrDefault(s => s.Id == id);
         if (song is null) return;
         song.Health = health;
-        // InvalidMedia and Unknown leave Available as it was.
+        // Broken and Unknown leave Available as it was.
         if (health == SongHealth.Missing) song.Available = false;
         else if (health == SongHealth.Ok) song.Available = true;
     }
@@ -1220,7 +1220,7 @@ public sealed class LibraryViewModel : BindableBase
     {
         if (state is null) return;
         // A NaN, infinite or out-of-range volume falls back to 1, and an undefined repeat mode
-        // falls back to All.
+        // falls back to ListLoop.
         _player.Volume = double.IsFinite(state.Volume) && state.Volume is >= 0 and <= 1 ? state.Volume : 1;
         var mode = (RepeatMode)(Enum.IsDefined(typeof(RepeatMode), state.RepeatMode) ? state.RepeatMode : (int)RepeatMode.ListLoop);
         _player.SetInitialMode(mode);
