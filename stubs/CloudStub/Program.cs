@@ -409,11 +409,12 @@ app.MapPost("/api/shares", (HttpContext ctx, SharePayload body) => WithUser(ctx,
     return Results.Json(new { code = share.Code, inviteUrl = $"/s/{share.Code}", url = $"{BaseUrl(ctx)}/s/{share.Code}" });
 }));
 
-app.MapGet("/api/shares/by-code/{code}", (HttpContext ctx, string code) => WithUser(ctx, (_, _) =>
+// Looking at a share needs no sign-in; claiming it does.
+app.MapGet("/api/shares/by-code/{code}", (string code) =>
 {
     var share = store.Read(s => s.Shares.FirstOrDefault(x => x.Code == code.ToUpperInvariant()));
     return share is null ? Fail(404, "分享码不存在", "share_not_found") : Results.Json(new { id = share.Id, title = share.Title });
-}));
+});
 
 app.MapPost("/api/shares/{id}/claim", (HttpContext ctx, string id) => WithUser(ctx, (user, _) =>
 {
