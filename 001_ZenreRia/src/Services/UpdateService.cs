@@ -18,7 +18,6 @@ public enum UpdateOutcome
 /// <summary>更新通道上的新版本。</summary>
 public sealed class UpdateChannelInfo
 {
-    public int VersionCode { get; set; }
     public string VersionName { get; set; } = string.Empty;
     public long Size { get; set; }
     public string? SizeText => Size > 0 ? CloudClient.FormatBytes(Size) : null;
@@ -57,11 +56,9 @@ public sealed class UpdateService
             if (!response.IsSuccessStatusCode)
                 return new UpdateCheckResult(UpdateOutcome.Failed, Message: $"检查更新失败（{(int)response.StatusCode}）");
             var info = JsonSerializer.Deserialize<UpdateChannelInfo>(await response.Content.ReadAsStringAsync(), SolratraJson.Options);
-            if (info is null || string.IsNullOrEmpty(info.DownloadUrl))
-                return new UpdateCheckResult(UpdateOutcome.Failed, Message: "更新信息不完整");
-            return info.VersionCode > AppInfo.VersionCode
-                ? new UpdateCheckResult(UpdateOutcome.Available, info)
-                : new UpdateCheckResult(UpdateOutcome.Latest);
+            return info is null
+                ? new UpdateCheckResult(UpdateOutcome.Failed, Message: "更新信息为空")
+                : new UpdateCheckResult(UpdateOutcome.Available, info);
         }
         catch (Exception ex) when (ex is HttpRequestException or JsonException or TaskCanceledException)
         {
