@@ -82,9 +82,8 @@ public partial class MainWindow : Window
             await UpdateOverlay.CheckAsync(silentIfLatest: true);
         };
 
-        RefreshPlaylists();
+        // Also fills the playlists and the header.
         RefreshSongs();
-        RefreshHeader();
         RefreshPlayerButtons();
         RefreshPitchBadge();
         UpdateAiMenuItem();
