@@ -127,7 +127,7 @@ public class PlaybackQueueTests
     [Fact]
     public void PressPlayWithNothingCurrentStartsTheFirstAvailableSong()
     {
-        Assert.Null(new PlaybackQueue().PressPlay(hasCurrent: false));
+        Assert.Equal(new PlaybackAction(PlaybackActionKind.ClearPlayback), new PlaybackQueue().PressPlay(hasCurrent: false));
 
         var songs = Songs(2);
         var queue = Playing(songs, 0, RepeatMode.ListLoop);

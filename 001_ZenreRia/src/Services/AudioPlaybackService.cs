@@ -32,6 +32,7 @@ public sealed class AudioPlaybackService : IDisposable
     private PlaybackWindow _window;
     private double _volume = 1;
     private int _pitchSemitones;
+    private int _loadVersion;
 
     public AudioPlaybackService()
     {
@@ -73,6 +74,8 @@ public sealed class AudioPlaybackService : IDisposable
     public void Play()
     {
         if (_output is null) return;
+        // At the window end the output would stop again at once: play the clip from its start.
+        if (_reader!.CurrentTime.TotalSeconds >= _window.End) SeekClipRelative(0);
         _output.Play();
         _smtc.PlaybackStatus = MediaPlaybackStatus.Playing;
     }
@@ -152,9 +155,11 @@ public sealed class AudioPlaybackService : IDisposable
         _smtcHost.Dispose();
     }
 
+    /// <remarks>A load that a later one has overtaken disposes its reader and reports success.</remarks>
     private async Task<bool> OpenAsync(Song song, int? startMs, bool fade)
     {
         StopAndClear();
+        var version = ++_loadVersion;
         MediaFoundationReader reader;
         try
         {
@@ -165,6 +170,11 @@ public sealed class AudioPlaybackService : IDisposable
         {
             App.Log("Audio", ex);
             return false;
+        }
+        if (version != _loadVersion)
+        {
+            reader.Dispose();
+            return true;
         }
 
         try

@@ -366,6 +366,9 @@ public sealed class PlayerViewModel : BindableBase
                         return;
                     }
 
+                    // A later load overtook this one; it shows its own song.
+                    if (!ReferenceEquals(CurrentSong, song)) return;
+
                     IsPlaying = true;
                 }
 
@@ -413,6 +416,7 @@ public sealed class PlayerViewModel : BindableBase
                     {
                         IsPlaying = false;
                         UpdateCurrentBindings();
+                        _audio.UpdateSmtcDisplay(SongToCore(song2), Artwork, false);
                     }
                 }
 

@@ -76,6 +76,8 @@ public partial class MainWindow : Window
         _timer.Tick += (_, _) => OnTick();
         _timer.Start();
         PreviewKeyDown += OnPreviewKeyDown;
+        // The slider handles a click away from its thumb itself (IsMoveToPointEnabled).
+        SeekSlider.AddHandler(PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(Seek_MouseDown), handledEventsToo: true);
         Loaded += async (_, _) =>
         {
             _ = AiCapabilityStore.RefreshAsync();

@@ -62,7 +62,7 @@ public sealed class PlaybackQueue
     {
         if (hasCurrent) return null;
         int first = _songs.FindIndex(s => s.Available);
-        if (first < 0) return null;
+        if (first < 0) return Clear();
         _failuresInRow = 0;
         return Load(first, fade: false);
     }
