@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using NAudio.Wave;
 using EvteNor.Models;
+using EvteNor.Paths;
 
 namespace ZenreRia.Services;
 
@@ -51,7 +52,7 @@ public static class WindowsMusicScanner
         foreach (var file in entries)
         {
             var ext = Path.GetExtension(file).TrimStart('.').ToLowerInvariant();
-            if (SupportedExtensions.Contains(ext) && !IsSkippable(file)) output.Add(file);
+            if (SupportedExtensions.Contains(ext) && !IsSkippable(file)) output.Add(PathOps.Normalize(file));
         }
         IEnumerable<string> directories;
         // If subdirectories cannot be listed, files already collected from this directory are

@@ -160,7 +160,11 @@ public partial class MainWindow : Window
     }
 
     private void CheckLibrary_Click(object sender, RoutedEventArgs e)
-        => Library.CheckHealth(Library.Songs.Select(s => s.Id).ToList());
+    {
+        // The report's remove acts on the shown list, so the whole library is shown.
+        Library.SelectAllSongs();
+        Library.CheckHealth(Library.Songs.Select(s => s.Id).ToList());
+    }
 
     private void RefreshPlaylists()
     {

@@ -62,7 +62,10 @@ public partial class SettingsWindow : Window
 
     private async void CheckUpdate_Click(object sender, RoutedEventArgs e)
     {
-        if (Application.Current.MainWindow is MainWindow main) await main.UpdateOverlay.CheckAsync();
+        if (Application.Current.MainWindow is not MainWindow main) return;
+        // The overlay shows in the main window, which this window would cover.
+        Close();
+        await main.UpdateOverlay.CheckAsync();
     }
 
     private void OfficialSite_Click(object sender, RoutedEventArgs e)
