@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Http.Features;
 using CloudStub;
 using EvteNor.Cloud;
 using EvteNor.Serialization;
@@ -25,6 +26,8 @@ JsonNode Config(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(con
 var codes = new ConcurrentDictionary<string, (string Code, DateTime Expires)>(StringComparer.OrdinalIgnoreCase);
 var qrTickets = new ConcurrentDictionary<string, QrTicket>();
 var uploads = new ConcurrentDictionary<string, PendingUpload>();
+// Store page token → user id; such a token opens /store only and is no device session.
+var storeTokens = new ConcurrentDictionary<string, string>();
 
 IResult Fail(int status, string detail, string code) => Results.Json(new { detail, code }, statusCode: status);
 string BaseUrl(HttpContext ctx) => $"{ctx.Request.Scheme}://{ctx.Request.Host}";
@@ -277,9 +280,9 @@ app.MapGet("/api/store/plans/{id}/purchase", (string id) =>
 
 app.MapPost("/api/store/webview-token", (HttpContext ctx) => WithUser(ctx, (user, _) =>
 {
-    var session = new StubSession { UserId = user.Id, AccessToken = StubState.NewToken(), RefreshToken = StubState.NewToken(), Platform = "webview", LastSeenAt = StubState.Now() };
-    store.Read(s => { s.Sessions.Add(session); return 0; });
-    return Results.Json(new { token = session.AccessToken });
+    var token = StubState.NewToken();
+    storeTokens[token] = user.Id;
+    return Results.Json(new { token });
 }));
 
 app.MapPost("/api/membership/redeem", (HttpContext ctx) => WithUser(ctx, (_, _) => Fail(400, "卡密无效或已被使用", "invalid_card_key")));
@@ -343,6 +346,8 @@ app.MapPut("/api/files/upload/{id}", async (HttpContext ctx, string id) =>
 {
     // The upload URL itself is the permission, as with a signed storage URL.
     if (!uploads.ContainsKey(id)) return Fail(404, "上传地址无效", "upload_not_found");
+    // Song files may be larger than the web server's default body limit.
+    ctx.Features.Get<IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = null;
     await using (var file = File.Create(Path.Combine(store.DataDir, "uploads", id)))
         await ctx.Request.Body.CopyToAsync(file);
     return Results.Ok();
@@ -409,10 +414,12 @@ app.MapPost("/api/shares", (HttpContext ctx, SharePayload body) => WithUser(ctx,
     return Results.Json(new { code = share.Code, inviteUrl = $"/s/{share.Code}", url = $"{BaseUrl(ctx)}/s/{share.Code}" });
 }));
 
+StubShare? ShareByCode(string code) => store.Read(s => s.Shares.FirstOrDefault(x => x.Code == code.ToUpperInvariant()));
+
 // Looking at a share needs no sign-in; claiming it does.
 app.MapGet("/api/shares/by-code/{code}", (string code) =>
 {
-    var share = store.Read(s => s.Shares.FirstOrDefault(x => x.Code == code.ToUpperInvariant()));
+    var share = ShareByCode(code);
     return share is null ? Fail(404, "分享码不存在", "share_not_found") : Results.Json(new { id = share.Id, title = share.Title });
 });
 
@@ -544,7 +551,15 @@ app.MapGet("/api/ai/tracks/{taskId}/{index:int}", (HttpContext ctx, string taskI
 // ---- pages for the program's web windows ----
 
 app.MapGet("/space", (string? view) => Results.Content(HtmlPage("云空间", view ?? "home"), "text/html; charset=utf-8"));
-app.MapGet("/store", () => Results.Content(HtmlPage("会员商店", "store"), "text/html; charset=utf-8"));
+app.MapGet("/store", (string? t) =>
+{
+    // The store window injects no script: the page knows its user from the token in its address.
+    var user = t is not null && storeTokens.TryGetValue(t, out var userId) ? store.Read(s => s.Users.FirstOrDefault(u => u.Id == userId)) : null;
+    return Results.Content(HtmlPage("会员商店", "store", JsonSerializer.Serialize(user is null ? null : UserJson(user))), "text/html; charset=utf-8");
+});
+app.MapGet("/s/{code}", (string code) => ShareByCode(code) is { } share
+    ? Results.Content(HtmlShell(share.Title, $"<p>分享码：{share.Code}</p><p>在播放器的「领取分享…」中输入分享码即可领取。</p>"), "text/html; charset=utf-8")
+    : Results.Content("分享码不存在", "text/plain; charset=utf-8", statusCode: 404));
 
 Console.WriteLine("[CloudStub] 本机云端替身已启动；数据保存在 " + store.DataDir);
 app.Run();
@@ -562,23 +577,30 @@ static (List<T> Page, string? Next) Page<T>(List<T> items, string? cursor)
     return (page, start + size < items.Count ? (start + size).ToString() : null);
 }
 
-static string HtmlPage(string title, string view) => $$"""
-<!doctype html>
-<html lang="zh-CN"><head><meta charset="utf-8"><title>{{title}}</title>
-<style>body{font-family:sans-serif;background:#12141c;color:#f2f4fa;padding:32px}p{color:#a9b0c4}</style></head>
-<body><h1>{{title}}</h1><p>本机云端替身页面 · 视图：{{System.Net.WebUtility.HtmlEncode(view)}}</p><p id="who">正在读取登录状态…</p>
+// user: the page's user as JSON ("null" when its token is unknown); without it the page asks
+// the program's injected SolratraNative for a token, and again whenever the program says the
+// session changed.
+static string HtmlPage(string title, string view, string? user = null) => HtmlShell(title, $$"""
+<p>本机云端替身页面 · 视图：{{System.Net.WebUtility.HtmlEncode(view)}}</p><p id="who">正在读取登录状态…</p>
 <script>
-(async function () {
-  var who = document.getElementById('who');
+var who = document.getElementById('who');
+function show(me) { who.textContent = me ? '已登录：' + (me.displayName || me.email) + '（' + me.email + '）· 非会员' : '未登录'; }
+async function refresh() {
   var token = window.SolratraNative && window.SolratraNative.getToken ? window.SolratraNative.getToken() : '';
-  if (!token) { who.textContent = '未登录'; return; }
+  if (!token) { show(null); return; }
   var res = await fetch('/api/me', { headers: { Authorization: 'Bearer ' + token } });
   if (!res.ok) { who.textContent = '登录已失效'; if (window.SolratraNative.reportSessionLost) window.SolratraNative.reportSessionLost(); return; }
-  var me = await res.json();
-  who.textContent = '已登录：' + (me.displayName || me.email) + '（' + me.email + '）· 非会员';
-})();
-window.SolratraNativeSessionChanged = function () { location.reload(); };
-</script></body></html>
+  show(await res.json());
+}
+{{(user is null ? "window.SolratraNativeSessionChanged = refresh;\nrefresh();" : $"show({user});")}}
+</script>
+""");
+
+static string HtmlShell(string title, string body) => $$"""
+<!doctype html>
+<html lang="zh-CN"><head><meta charset="utf-8"><title>{{System.Net.WebUtility.HtmlEncode(title)}}</title>
+<style>body{font-family:sans-serif;background:#12141c;color:#f2f4fa;padding:32px}p{color:#a9b0c4}</style></head>
+<body><h1>{{System.Net.WebUtility.HtmlEncode(title)}}</h1>{{body}}</body></html>
 """;
 
 namespace CloudStub
