@@ -1,5 +1,4 @@
 using System.Text;
-using System.Threading;
 
 namespace EvteNor.Services;
 
@@ -10,13 +9,19 @@ namespace EvteNor.Services;
 /// </summary>
 public static class EncodingSupport
 {
-    private static int _registered;
+    private static readonly object _gate = new();
+    private static bool _registered;
 
     public static void Register()
     {
-        // Exchange lets only the first caller register, even when several threads call at once.
-        if (Interlocked.Exchange(ref _registered, 1) == 0)
+        // The lock lets only the first caller register, and holds the others until the provider
+        // is in place.
+        lock (_gate)
+        {
+            if (_registered) return;
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            _registered = true;
+        }
     }
 
     public static Encoding Gb18030
