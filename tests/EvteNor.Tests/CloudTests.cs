@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using EvteNor.Cloud;
 using EvteNor.Infrastructure;
@@ -104,6 +105,21 @@ public class BackupPackageTests
         File.WriteAllBytes(result.Files["abc"], new byte[] { 1 });
         BackupPackage.Import(zip, Path.Combine(dir.Path, "lib"), fs);
         Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(result.Files["abc"]));
+    }
+
+    [Fact]
+    public void AnEmptyDocumentIsStampedInGregorianUtcUnderAnyCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var stamp = CloudLibraryDocument.Empty("windows").ExportedAt;
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ$", stamp);
+            var parsed = DateTime.Parse(stamp, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+            Assert.InRange((DateTime.UtcNow - parsed).Duration(), TimeSpan.Zero, TimeSpan.FromMinutes(1));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

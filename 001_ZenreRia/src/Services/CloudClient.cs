@@ -20,6 +20,7 @@ public sealed class CloudClient
     private string? _refreshToken;
     private int _sessionRevision;
     private Task<bool>? _refreshFlight;
+    private readonly object _refreshGate = new();
 
     /// <summary>
     /// Stored tokens are loaded here, but CurrentUser stays null until GetMeAsync or a login sets
@@ -887,7 +888,9 @@ public sealed class CloudClient
         // TryRefreshAsync finishes synchronously (for example with no refresh token), that finally
         // block runs before `??=` stores the task. The field would then keep a completed task, so
         // the next check releases it and a later call starts a fresh refresh.
-        var flight = _refreshFlight ??= RefreshOneAsync();
+        Task<bool> flight;
+        // The lock keeps two threads that hit 401 together from both starting a refresh.
+        lock (_refreshGate) flight = _refreshFlight ??= RefreshOneAsync();
         if (flight.IsCompleted)
             Interlocked.CompareExchange(ref _refreshFlight, null, flight);
         return flight;

@@ -94,6 +94,8 @@ public static class WaveformSampler
             lock (_gate)
             {
                 _cache[key] = result;
+                // A key decoded twice keeps one node, so eviction drops no newer entry.
+                _lru.Remove(key);
                 _lru.AddLast(key);
                 while (_lru.Count > 8)
                 {

@@ -5,6 +5,7 @@ using EvteNor.Models;
 using EvteNor.Serialization;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Globalization;
 using EvteNor.Abstractions;
 using EvteNor.Infrastructure;
 using ZenreRia.Helpers;
@@ -972,7 +973,7 @@ public sealed class CloudViewModel : BindableBase
         // Values not marked Utc, Unspecified included, are treated as local time and converted.
         // Seconds are the finest unit kept.
         var utc = value.Kind == DateTimeKind.Utc ? value : value.ToUniversalTime();
-        return utc.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        return utc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
 
     private static string ComputeSha(string path)

@@ -1052,6 +1052,9 @@ public sealed class LibraryViewModel : BindableBase
 
             RunOnUi(() =>
             {
+                // A newer run that started after this one was cancelled owns the state and the
+                // report.
+                if (_healthCheckCts is not null && _healthCheckCts != cts) return;
                 IsCheckingHealth = false;
                 _healthCheckCts = null;
                 PersistSongs();
@@ -1126,11 +1129,15 @@ public sealed class LibraryViewModel : BindableBase
         else if (health == SongHealth.Ok) song.Available = true;
     }
 
-    public void RelocateSong(Guid songId, string newPath)
+    public bool RelocateSong(Guid songId, string newPath)
     {
         var song = _songs.FirstOrDefault(s => s.Id == songId);
-        if (song is null || string.IsNullOrWhiteSpace(newPath)) return;
-        song.FilePath = PathOps.Normalize(newPath);
+        if (song is null || string.IsNullOrWhiteSpace(newPath)) return false;
+        var path = PathOps.Normalize(newPath);
+        // A file that another song already uses is refused, so every FilePath stays unique for
+        // Upsert.
+        if (_songs.Any(s => s.Id != songId && s.FilePath == path)) return false;
+        song.FilePath = path;
         song.Available = true;
         song.Health = SongHealth.Ok;
         PersistSongs();
@@ -1139,6 +1146,7 @@ public sealed class LibraryViewModel : BindableBase
         // path.
         HealthNotice = null;
         HealthReport = null;
+        return true;
     }
 
     public void RemoveFromCurrentListOrLibrary(Guid songId)

@@ -380,6 +380,8 @@ namespace ZenreRia.Views
             {
                 return;
             }
+            MediaFoundationReader? reader = null;
+            WasapiOut? output = null;
             try
             {
                 if (AppServices.Initialized)
@@ -388,7 +390,7 @@ namespace ZenreRia.Views
                     AppServices.Player.Pause();
                 }
                 StopPreview();
-                var reader = new MediaFoundationReader(System.IO.Path.GetFullPath(_song.FilePath));
+                reader = new MediaFoundationReader(System.IO.Path.GetFullPath(_song.FilePath));
                 ISampleProvider source = reader.ToSampleProvider();
                 // 4096 is the FFT size and 16 the oversampling. The factor comes from the semitone
                 // count, so the preview matches the stored pitch.
@@ -397,7 +399,7 @@ namespace ZenreRia.Views
                 {
                     Volume = AppServices.Initialized ? (float)Math.Clamp(AppServices.Player.Volume, 0, 1) : 0.8f
                 };
-                var output = new WasapiOut(AudioClientShareMode.Shared, true, 100);
+                output = new WasapiOut(AudioClientShareMode.Shared, true, 100);
                 output.Init(volume);
                 // The seek happens after Init, and the fields are set only once the output exists.
                 // A failure above therefore leaves no half-built preview in the fields.
@@ -413,6 +415,8 @@ namespace ZenreRia.Views
             }
             catch
             {
+                // Before the fields take them, the reader and output are released here.
+                if (_previewReader is null) { output?.Dispose(); reader?.Dispose(); }
                 StopPreview();
             }
         }

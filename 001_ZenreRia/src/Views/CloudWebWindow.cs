@@ -281,7 +281,9 @@ public abstract class CloudWebWindow : Window
                     HideOverlay();
                     OnPageReady();
                 }
-                else
+                // A navigation cancelled in NavigationStarting (handed to the browser) leaves the
+                // loaded page in place.
+                else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
                 {
                     ShowError("页面加载失败，请检查网络后重试。", false);
                 }
@@ -504,7 +506,7 @@ public abstract class CloudWebWindow : Window
     private static ControlTemplate MakeCaptionTemplate(bool close, Brush hoverBg)
     {
         var tpl = new ControlTemplate(typeof(Button));
-        var border = new FrameworkElementFactory(typeof(Border));
+        var border = new FrameworkElementFactory(typeof(Border), "Bd");
         // The template ignores the button's Background; the hover trigger alone sets the border
         // fill.
         border.SetValue(Border.BackgroundProperty, Brushes.Transparent);
@@ -515,7 +517,7 @@ public abstract class CloudWebWindow : Window
         tpl.VisualTree = border;
 
         var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        hover.Setters.Add(new Setter(Border.BackgroundProperty, hoverBg));
+        hover.Setters.Add(new Setter(Border.BackgroundProperty, hoverBg, "Bd"));
         tpl.Triggers.Add(hover);
 
         if (close)

@@ -106,8 +106,9 @@ public partial class HealthReportWindow : Window
         // A cancelled picker leaves the song and status unchanged.
         if (dialog.ShowDialog(this) != true) return;
 
-        AppServices.Library.RelocateSong(song.Id, dialog.FileName);
-        StatusText.Text = $"已重新定位「{song.ShownTitle}」";
+        StatusText.Text = AppServices.Library.RelocateSong(song.Id, dialog.FileName)
+            ? $"已重新定位「{song.ShownTitle}」"
+            : "该文件已被曲库中的另一首歌使用";
     }
 
     private static void Reveal(Song song)

@@ -97,17 +97,17 @@ public sealed class StoreWindow : CloudWebWindow
     {
         // Only notices that change the token (refresh, login, logout) affect the store page.
         if (!e.TokenChanged) return;
-        // 2 秒内的重复会话通知只处理一次，避免反复重载购物页。
-        var now = DateTime.UtcNow;
-        if ((now - _lastSessionSyncHandled).TotalSeconds < 2)
-            return;
-        _lastSessionSyncHandled = now;
         // Signing out closes the store rather than reloading a page that needs a login.
         if (!e.IsLoggedIn)
         {
             Close();
             return;
         }
+        // 2 秒内的重复会话通知只处理一次，避免反复重载购物页。
+        var now = DateTime.UtcNow;
+        if ((now - _lastSessionSyncHandled).TotalSeconds < 2)
+            return;
+        _lastSessionSyncHandled = now;
         _ = ReloadAsync();
     }
 

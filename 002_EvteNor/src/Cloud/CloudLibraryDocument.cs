@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using EvteNor.Models;
 
 namespace EvteNor.Cloud;
@@ -19,7 +20,7 @@ public sealed class CloudLibraryDocument
 
     public static CloudLibraryDocument Empty(string platform) => new()
     {
-        ExportedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+        ExportedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
         Platform = platform,
     };
 }

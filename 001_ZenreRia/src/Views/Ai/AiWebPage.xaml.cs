@@ -16,6 +16,7 @@ public partial class AiWebPage : UserControl
     private readonly string _path;
     private bool _ready;
     private bool _runtimeMissing;
+    private bool _initializing;
     private string _injectedToken = "";
     private DateTime _lastSessionLostHandled = DateTime.MinValue;
 
@@ -38,9 +39,10 @@ public partial class AiWebPage : UserControl
 
     private async Task InitializeAsync()
     {
-        // Loaded fires on every tab visit, so this runs once. A missing runtime is not retried
-        // until Retry clears the flag.
-        if (_ready || _runtimeMissing) return;
+        // Loaded fires on every tab visit, so this runs once; a visit during a pending run leaves
+        // it to finish. A missing runtime is not retried until Retry clears the flag.
+        if (_ready || _runtimeMissing || _initializing) return;
+        _initializing = true;
         try
         {
             var env = await CloudWebWindow.GetSharedEnvironmentAsync();
@@ -90,7 +92,9 @@ public partial class AiWebPage : UserControl
                     _injectedToken = AppServices.CloudClient.AccessToken ?? "";
                     _ = PushSessionAsync();
                 }
-                else ShowError("页面加载失败，请检查网络后重试。");
+                // A navigation cancelled in NavigationStarting leaves the loaded page in place.
+                else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled)
+                    ShowError("页面加载失败，请检查网络后重试。");
             };
 
             // Set before Navigate so PushSessionAsync does not skip the push from the first
@@ -108,6 +112,7 @@ public partial class AiWebPage : UserControl
             // Other failures leave both flags false, so the next Loaded or Retry tries again.
             ShowError("应用内浏览器初始化失败：" + ex.Message);
         }
+        finally { _initializing = false; }
     }
 
     private void OnSessionChanged(object? sender, CloudSessionChangedEventArgs e)

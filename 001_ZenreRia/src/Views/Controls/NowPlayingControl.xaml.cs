@@ -91,6 +91,10 @@ public partial class NowPlayingControl : UserControl
         // Cleared before loading so the previous song's lyrics never show under the new header.
         _presenter.Clear();
         SetLyricsVisibility(hasLyrics: false, emptyText: "暂无歌词");
+        // A running scroll animation stops and the offset returns to 0, so the next animation
+        // starts from the top.
+        BeginAnimation(ScrollOffsetProperty, null);
+        ScrollOffset = 0;
         LyricsScroll.ScrollToTop();
 
         if (song is null) return;
