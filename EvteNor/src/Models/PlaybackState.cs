@@ -40,16 +40,16 @@ public sealed class PlaybackState
     /// Setting null clears the string, which is then left out of the JSON.
     /// </summary>
     [JsonIgnore]
-    public System.Guid? LastPlaylistID
+    public Guid? LastPlaylistID
     {
-        get => System.Guid.TryParse(LastPlaylistIDString, out var id) ? id : null;
+        get => Guid.TryParse(LastPlaylistIDString, out var id) ? id : null;
         set => LastPlaylistIDString = value?.ToString();
     }
 
     [JsonIgnore]
-    public System.Guid? LastSongID
+    public Guid? LastSongID
     {
-        get => System.Guid.TryParse(LastSongIDString, out var id) ? id : null;
+        get => Guid.TryParse(LastSongIDString, out var id) ? id : null;
         set => LastSongIDString = value?.ToString();
     }
 

@@ -152,7 +152,7 @@ public sealed class Song
             if (window.IsTrimmed)
             {
                 // Example: a 10–170 s window gives 160000.
-                return Math.Max(0, (int)System.Math.Round(window.Length * 1000.0));
+                return Math.Max(0, (int)Math.Round(window.Length * 1000.0));
             }
             return DurationMs;
         }

@@ -38,8 +38,8 @@ internal static class WindowChromeFix
         // on.
         window.SourceInitialized += (_, _) =>
         {
-            var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
-            System.Windows.Interop.HwndSource.FromHwnd(hwnd)?.AddHook(WndProc);
+            var hwnd = new WindowInteropHelper(window).Handle;
+            HwndSource.FromHwnd(hwnd)?.AddHook(WndProc);
         };
     }
 

@@ -88,11 +88,10 @@ public static class AiCapabilityStore
             {
                 // Accepts either id spelling and only takes entries that are enabled and priced
                 // above 0. The result is null when nothing is loaded or nothing matches.
-                var first = _response?.Capabilities.FirstOrDefault(c =>
+                return _response?.Capabilities.FirstOrDefault(c =>
                         c.Id is "audio_separate" or "audio-separate"
                         && c.Enabled
                         && (c.Quote?.Points ?? 0) > 0);
-                return first;
             }
         }
     }

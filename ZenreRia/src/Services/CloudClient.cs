@@ -156,8 +156,7 @@ public sealed class CloudClient
     public async Task<CloudUser> LoginAsync(
         string phone,
         string password)
-    {
-        var response = await ApplyLoginAsync(
+        => await ApplyLoginAsync(
             "/api/auth/login",
             new
             {
@@ -168,8 +167,6 @@ public sealed class CloudClient
                 deviceId = DeviceId,
             },
             authenticated: false);
-        return response;
-    }
 
     public async Task<CloudUser> RegisterAsync(
         string phone,
@@ -715,7 +712,7 @@ public sealed class CloudClient
                     HttpCompletionOption.ResponseHeadersRead);
                 // Only the first attempt may refresh. A second 401 falls through to
                 // BuildErrorAsync, so the loop runs at most twice.
-                if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized
+                if (response.StatusCode == HttpStatusCode.Unauthorized
                     && attempt == 0
                     && await RefreshSessionAsync())
                 {

@@ -52,9 +52,9 @@ public static class WaveformSampler
             throw new InvalidOperationException("无法读取此音频的波形");
         // Length in frames. For example, 4,000,000 bytes with a block align of 4 (16-bit stereo)
         // gives 1,000,000 frames. Max(1, ...) avoids dividing by zero.
-        var duration = reader.Length / System.Math.Max(1, format.BlockAlign);
+        var duration = reader.Length / Math.Max(1, format.BlockAlign);
         if (duration <= 0) throw new InvalidOperationException("音频时长不可用");
-        var envelope = new EvteNor.Services.WaveformEnvelope(duration, System.Math.Max(1, format.Channels), 900);
+        var envelope = new EvteNor.Services.WaveformEnvelope(duration, Math.Max(1, format.Channels), 900);
         var buffer = new byte[format.BlockAlign * 8192];
         int reported = -1;
         int bytesRead;
@@ -64,7 +64,7 @@ public static class WaveformSampler
             envelope.AddPcm16(buffer.AsSpan(0, bytesRead));
             // Capped at 99 so that 1 is reported only after normalization. For example, 500,000 of
             // 1,000,000 frames gives 50.
-            var percent = (int)System.Math.Min(99, envelope.FramesRead * 100 / System.Math.Max(1, duration));
+            var percent = (int)Math.Min(99, envelope.FramesRead * 100 / Math.Max(1, duration));
             // Reports only when the whole percent changes, which limits callbacks to about a
             // hundred.
             if (percent != reported)
@@ -77,15 +77,15 @@ public static class WaveformSampler
         var peaks = envelope.Peaks;
         float max = 0;
         for (var index = 0; index < peaks.Length; index++)
-            max = System.Math.Max(max, peaks[index]);
+            max = Math.Max(max, peaks[index]);
         // Scales so the loudest peak becomes 1. Near-silent files are left unscaled rather than
         // divided by a tiny maximum.
         if (max > 0.00001f)
             for (var index = 0; index < peaks.Length; index++)
-                peaks[index] = System.Math.Min(1, peaks[index] / max);
+                peaks[index] = Math.Min(1, peaks[index] / max);
         // Uses the frames actually decoded. For example, 2,205,000 frames at 44,100 Hz gives 50
         // seconds.
-        var durationSeconds = envelope.FramesRead / (double)System.Math.Max(1, format.SampleRate);
+        var durationSeconds = envelope.FramesRead / (double)Math.Max(1, format.SampleRate);
         if (!double.IsFinite(durationSeconds) || durationSeconds <= 0) throw new InvalidOperationException("音频时长不可用");
         progress?.Report(1);
         var result = new WaveformSample(peaks, durationSeconds);

@@ -262,7 +262,7 @@ public sealed class CloudViewModel : BindableBase
             // playlist. If the playlist is absent, the song set falls back to this plan and the
             // merge receives no playlist.
             var whole = await _client.PullDocumentAsync();
-            var playlistUuid = ((PlaylistSyncEstimate)plan).PlaylistId.ToString();
+            var playlistUuid = plan.PlaylistId.ToString();
             var cloudPlaylist = whole.Playlists.FirstOrDefault(p => p.Uuid == playlistUuid);
 
             // 4. 只下载这张歌单的文件（而不是云端全部歌曲）。
@@ -286,9 +286,9 @@ public sealed class CloudViewModel : BindableBase
             ApplyToLibrary(mergedSongs, mergedPlaylists);
             // Marked only after a successful merge. CreateShareAsync requires this mark, and
             // logout clears it.
-            _syncedPlaylistIds.Add(((PlaylistSyncEstimate)plan).PlaylistId);
-            ReportProgress("同步完成", ((PlaylistSyncEstimate)plan).Name, 1.0);
-            _dialog.Toast($"歌单「{((PlaylistSyncEstimate)plan).Name}」同步完成");
+            _syncedPlaylistIds.Add(plan.PlaylistId);
+            ReportProgress("同步完成", plan.Name, 1.0);
+            _dialog.Toast($"歌单「{plan.Name}」同步完成");
             return true;
         }
         catch (Exception ex)
@@ -309,11 +309,11 @@ public sealed class CloudViewModel : BindableBase
     }
 
     public static string DescribePlan(PlaylistSyncPlan plan)
-        => $"可同步 {((PlaylistSyncEstimate)plan).SongCount} 首 · 总体积 {FormatBytes(((PlaylistSyncEstimate)plan).TotalBytes)}；" +
-           $"需上传 {((PlaylistSyncEstimate)plan).UploadCount} 首（{FormatBytes(((PlaylistSyncEstimate)plan).UploadBytes)}）；" +
-           $"已在云端 {((PlaylistSyncEstimate)plan).CloudCount} 首；不可读取 {((PlaylistSyncEstimate)plan).UnreadableCount} 首";
+        => $"可同步 {plan.SongCount} 首 · 总体积 {FormatBytes(plan.TotalBytes)}；" +
+           $"需上传 {plan.UploadCount} 首（{FormatBytes(plan.UploadBytes)}）；" +
+           $"已在云端 {plan.CloudCount} 首；不可读取 {plan.UnreadableCount} 首";
 
-    private void ApplyToLibrary(List<EvteNor.Models.Song> songs, List<EvteNor.Models.Playlist> playlists) => _library.ReplaceLibrary(songs, playlists);
+    private void ApplyToLibrary(List<Song> songs, List<Playlist> playlists) => _library.ReplaceLibrary(songs, playlists);
 
     /// <summary>
     /// 把本机指定歌单生成一个可分享的链接（以歌单为单位）。

@@ -40,7 +40,7 @@ public sealed class LibraryViewModel : BindableBase
     public event EventHandler? PlaylistsChanged;
     private void RaisePlaylistsChanged()
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         // From a worker thread the event is posted to the UI dispatcher; on the UI thread, or with
         // no application, it fires inline.
         if (dispatcher is not null && !dispatcher.CheckAccess())
@@ -276,7 +276,7 @@ public sealed class LibraryViewModel : BindableBase
     {
         try
         {
-            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher is null) return;
             // With no application the action is dropped; on the UI thread it runs at once, and
             // from other threads it is queued.
@@ -672,7 +672,7 @@ public sealed class LibraryViewModel : BindableBase
 
     private static void ToastOnUi(string message)
     {
-        var app = System.Windows.Application.Current;
+        var app = Application.Current;
         if (app is null) return;
         // Invoke is synchronous, so a worker calling this waits until the toast is shown; on the
         // UI thread it runs inline.
@@ -1176,7 +1176,7 @@ public sealed class LibraryViewModel : BindableBase
     /// </summary>
     private static void RunOnUi(Action action)
     {
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher is not null && !dispatcher.CheckAccess()) dispatcher.BeginInvoke(action);
         else action();
     }

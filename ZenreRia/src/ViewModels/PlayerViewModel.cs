@@ -118,7 +118,7 @@ public sealed class PlayerViewModel : BindableBase
         var position = _audio.PositionMs / 1000d;
         var window = song.GetPlaybackWindow(song.DurationMs / 1000d);
         var time = position - window.Start;
-        var duration = window.IsTrimmed ? window.Length : (double)song.DurationMs / 1000d;
+        var duration = window.IsTrimmed ? window.Length : song.DurationMs / 1000d;
 
         // An unknown (zero) duration cannot serve as an upper bound, so time is only floored at 0.
         PlaybackTime = duration > 0
@@ -132,9 +132,8 @@ public sealed class PlayerViewModel : BindableBase
     /// <summary>立即播放指定歌曲（歌曲点击等）。songs 为画面上下文；fade=true 表示软切点击（Swift playNow）。</summary>
     public void Play(Song song, IReadOnlyList<Song> context, bool fade)
     {
-        var actionNullable = _queue.StartPlayback(song.Id, context, fade);
         // A null result means the queue has nothing for this request.
-        if (actionNullable is not PlaybackAction action)
+        if (_queue.StartPlayback(song.Id, context, fade) is not PlaybackAction action)
         {
             return;
         }
@@ -145,9 +144,8 @@ public sealed class PlayerViewModel : BindableBase
     /// <summary>恢复播放（工具栏播放键；对应 Swift playPause）。</summary>
     public void Resume()
     {
-        var actionNullable = _queue.PressPlay(HasCurrent);
         // With no action from the queue, the current item just continues playing.
-        if (actionNullable is not PlaybackAction action)
+        if (_queue.PressPlay(HasCurrent) is not PlaybackAction action)
         {
             // 队列未给出指令：直接继续播放
             _audio.Play();
@@ -265,11 +263,11 @@ public sealed class PlayerViewModel : BindableBase
 
     // ----- SMTC 按钮（对应 Swift handleSmtcButton）-----
 
-    private async void OnSmtcButtonPressed(
+    private void OnSmtcButtonPressed(
         SystemMediaTransportControls sender,
         SystemMediaTransportControlsButtonPressedEventArgs args)
     {
-        // An exception escaping an async void handler would go unobserved by the caller, so it is
+        // An exception escaping this handler would reach the media controls' thread, so it is
         // logged here instead.
         try
         {
@@ -314,8 +312,6 @@ public sealed class PlayerViewModel : BindableBase
         {
             App.Log("Smtc", ex);
         }
-
-        await Task.CompletedTask; // 保持 async 签名
     }
 
     // ----- 播放动作执行 -----
@@ -357,7 +353,7 @@ public sealed class PlayerViewModel : BindableBase
                 {
                     // Pitch is set before loading so the new song starts at its own pitch.
                     ApplyPitchFor(song);
-                    var played = await _audio.LoadAndPlayAsync(SongToCore(song), true, action.Fade);
+                    var played = await _audio.LoadAndPlayAsync(song, true, action.Fade);
                     if (!played)
                     {
                         // Advances the queue like a playback failure. The follow-up action may
@@ -375,7 +371,7 @@ public sealed class PlayerViewModel : BindableBase
                 // Bindings are refreshed before the media controls so the view and the controls
                 // show the same song.
                 UpdateCurrentBindings();
-                _audio.UpdateSmtcDisplay(SongToCore(song), Artwork, IsPlaying);
+                _audio.UpdateSmtcDisplay(song, Artwork, IsPlaying);
                 break;
             }
 
@@ -384,7 +380,7 @@ public sealed class PlayerViewModel : BindableBase
                 IsPlaying = true;
                 if (CurrentSong is not null)
                 {
-                    _audio.UpdateSmtcDisplay(SongToCore(CurrentSong), Artwork, true);
+                    _audio.UpdateSmtcDisplay(CurrentSong, Artwork, true);
                 }
 
                 break;
@@ -401,22 +397,22 @@ public sealed class PlayerViewModel : BindableBase
                 break;
 
             case PlaybackActionKind.PrepareOnlyNoPlay:
-                if (CurrentSong is { } song2)
+                if (CurrentSong is { } prepared)
                 {
-                    Artwork = ArtworkService.ReadArtwork(song2.FilePath);
-                    ApplyPitchFor(song2);
-                    var loaded = await _audio.LoadAndShowAsync(SongToCore(song2), _restorePositionMs);
+                    Artwork = ArtworkService.ReadArtwork(prepared.FilePath);
+                    ApplyPitchFor(prepared);
+                    var loaded = await _audio.LoadAndShowAsync(prepared, _restorePositionMs);
                     if (!loaded)
                     {
                         // IsPlaying ends false whether or not the load succeeds.
                         IsPlaying = false;
-                        ToastOnUi($"「{song2.ShownTitle}」无法打开");
+                        ToastOnUi($"「{prepared.ShownTitle}」无法打开");
                     }
                     else
                     {
                         IsPlaying = false;
                         UpdateCurrentBindings();
-                        _audio.UpdateSmtcDisplay(SongToCore(song2), Artwork, false);
+                        _audio.UpdateSmtcDisplay(prepared, Artwork, false);
                     }
                 }
 
@@ -478,9 +474,4 @@ public sealed class PlayerViewModel : BindableBase
         // Tick recomputes time and duration for the newly current song.
         Tick();
     }
-
-    /// <summary>
-    /// Identity mapping: both sides are the same type and the same instance is returned.
-    /// </summary>
-    private static EvteNor.Models.Song SongToCore(EvteNor.Models.Song song) => song;
 }

@@ -43,9 +43,9 @@ public sealed class PromoBannerViewModel : BindableBase
         // Matching is case-insensitive. A null or unknown theme falls back to gold.
         var color = (theme ?? "gold").ToLowerInvariant() switch
         {
-            "blue" => System.Windows.Media.Color.FromRgb(0x6E, 0x9B, 0xFF),
-            "violet" or "purple" => System.Windows.Media.Color.FromRgb(0x8A, 0x6B, 0xF0),
-            _ => System.Windows.Media.Color.FromRgb(0xE8, 0xB8, 0x4B),
+            "blue" => Color.FromRgb(0x6E, 0x9B, 0xFF),
+            "violet" or "purple" => Color.FromRgb(0x8A, 0x6B, 0xF0),
+            _ => Color.FromRgb(0xE8, 0xB8, 0x4B),
         };
 
         var brush = new SolidColorBrush(color);

@@ -182,16 +182,16 @@ namespace ZenreRia.Views
             var peaks = _peaks;
             if (peaks is not null && peaks.Length > 0)
             {
-                var columnWidth = width / _peaks!.Length;
-                for (var i = 0; i < _peaks.Length; i++)
+                var columnWidth = width / peaks.Length;
+                for (var i = 0; i < peaks.Length; i++)
                 {
-                    var peak = Math.Clamp(_peaks[i], 0f, 1f);
+                    var peak = Math.Clamp(peaks[i], 0f, 1f);
                     // 16 px of the height is left free. Bars are at least 2 px tall, so silence
                     // still shows.
                     var barHeight = Math.Max(2, peak * (height - 16));
                     // Each bar is tested at its column's centre time. Example: 100 peaks over 200
                     // s puts bar 0 at 1 s, so it is lit only if 1 s lies inside the clip.
-                    var time = _fileDuration * (i + 0.5) / _peaks.Length;
+                    var time = _fileDuration * (i + 0.5) / peaks.Length;
                     var inside = time >= _start && time <= _end;
                     var bar = new Rectangle
                     {

@@ -57,7 +57,7 @@ public abstract class CloudWebWindow : Window
             UseAeroCaptionButtons = false,
         });
 
-        Helpers.WindowChromeFix.Apply(this);
+        WindowChromeFix.Apply(this);
 
         var root = new Grid();
         Content = root;
@@ -346,7 +346,7 @@ public abstract class CloudWebWindow : Window
         if (!IsTrusted(Web.CoreWebView2.Source)) return;
         try
         {
-            string script = Helpers.CloudSessionBridge.PushScript(CurrentAccessToken);
+            string script = CloudSessionBridge.PushScript(CurrentAccessToken);
             await Web.CoreWebView2.ExecuteScriptAsync(script);
         }
         catch { /* swallow */ }

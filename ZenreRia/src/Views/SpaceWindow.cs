@@ -26,7 +26,7 @@ public sealed class SpaceWindow : CloudWebWindow
     /// </summary>
     private string _target; // /space?view=invite 等相对路径或绝对 http(s) URL，见 ResolveUrl
 
-    private readonly global::ZenreRia.Services.CloudClient _client = global::ZenreRia.Helpers.AppServices.CloudClient;
+    private readonly CloudClient _client = AppServices.CloudClient;
 
     /// <summary>最近一次处理内嵌页会话失效的时间（用于去重）。</summary>
     private DateTime _lastSessionLostHandled = DateTime.MinValue;

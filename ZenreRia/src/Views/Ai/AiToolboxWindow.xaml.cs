@@ -29,8 +29,8 @@ public partial class AiToolboxWindow : Window
     public AiToolboxWindow()
     {
         InitializeComponent();
-        Helpers.WindowChromeFix.Apply(this);
-        Helpers.WindowWorkArea.Fit(this);
+        WindowChromeFix.Apply(this);
+        WindowWorkArea.Fit(this);
         Loaded += (_, _) =>
         {
             Navigate(_pendingTab ?? "document");

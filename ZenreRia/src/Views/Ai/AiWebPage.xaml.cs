@@ -102,7 +102,7 @@ public partial class AiWebPage : UserControl
             _ready = true;
             Web.CoreWebView2.Navigate(ResolveUrl(_path));
         }
-        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+        catch (WebView2RuntimeNotFoundException)
         {
             _runtimeMissing = true;
             ShowError("本机缺少 WebView2 Runtime，无法在应用内打开页面。");

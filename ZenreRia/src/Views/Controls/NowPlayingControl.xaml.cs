@@ -46,7 +46,6 @@ public partial class NowPlayingControl : UserControl
     private readonly LyricsPresenter _presenter = new();
     private readonly LyricsLoader _loader = new(SystemIOFileSystem.Instance);
     private CancellationTokenSource? _loadCts;
-    private readonly CancellationTokenSource _noop = new();
     private Song? _currentSong;
 
     public NowPlayingControl()
@@ -102,9 +101,8 @@ public partial class NowPlayingControl : UserControl
         List<LrcLine> lines;
         try
         {
-            var target = song;
             // 歌词读取是阻塞 IO，丢到线程池
-            var lrc = await Task.Run(() => _loader.TextFor(target), token).ConfigureAwait(true);
+            var lrc = await Task.Run(() => _loader.TextFor(song), token).ConfigureAwait(true);
             // Checked after the await: a cancel or a song change since the read started discards
             // the result.
             if (token.IsCancellationRequested || !ReferenceEquals(song, _currentSong)) return;
