@@ -56,12 +56,12 @@ public sealed class LibraryViewModel : BindableBase
     /// Null shows all songs and any other value selects that playlist; both reset the open folder.
     /// </summary>
     public Guid? SelectedPlaylistID { get => _selectedPlaylistId; set { if (value is null) SelectAllSongs(); else SelectPlaylist(value.Value); } }
-    public int CurrentSortType => SelectedPlaylist?.SortType ?? 0;
+    public int CurrentSortType => SelectedPlaylist?.SortType ?? PlaylistSortType.Default;
     /// <summary>
-    /// Reordering needs a playlist with sort type 0; with no playlist CurrentSortType still reports
-    /// 0 but reordering stays off.
+    /// Reordering needs a playlist with the Default sort type; with no playlist CurrentSortType
+    /// still reports Default but reordering stays off.
     /// </summary>
-    public bool CanReorderSongs => SelectedPlaylist?.SortType == 0;
+    public bool CanReorderSongs => SelectedPlaylist?.SortType == PlaylistSortType.Default;
     public bool IsScanning { get => _isScanning; private set => SetProperty(ref _isScanning, value); }
     public double ScanProgress { get => _scanProgress; private set => SetProperty(ref _scanProgress, value); }
 

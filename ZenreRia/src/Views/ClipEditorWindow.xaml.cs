@@ -502,9 +502,8 @@ namespace ZenreRia.Views
         {
             PitchValueText.Text = PitchMath.Display(_pitch);
             PitchResetButton.IsEnabled = _pitch != 0;
-            // These bounds assume PitchMath.Clamp limits to ±12 semitones.
-            PitchDownButton.IsEnabled = _pitch > -12;
-            PitchUpButton.IsEnabled = _pitch < 12;
+            PitchDownButton.IsEnabled = _pitch > -PitchMath.MaxSemitones;
+            PitchUpButton.IsEnabled = _pitch < PitchMath.MaxSemitones;
         }
 
         private void Reset_Click(object sender, RoutedEventArgs e)

@@ -109,9 +109,9 @@ public sealed class SpaceWindow : CloudWebWindow
     /// <summary>处理内嵌页发来的消息：刷新、会话失效、登出与网页登录会话。</summary>
     protected override void OnWebMessage(string message)
     {
-        if (message == "solratra:refresh") { _ = RefreshAndPushAsync(); return; }
-        if (message == "solratra:session-lost") { _ = RepairAndPushAsync(); return; }
-        if (message == "solratra:logout") { _ = LogoutFromPageAsync(); return; }
+        if (message == CloudSessionBridge.RefreshMessage) { _ = RefreshAndPushAsync(); return; }
+        if (message == CloudSessionBridge.SessionLostMessage) { _ = RepairAndPushAsync(); return; }
+        if (message == CloudSessionBridge.LogoutMessage) { _ = LogoutFromPageAsync(); return; }
         // Any other message is tried as a web-login session. Text that does not parse is ignored.
         if (TryParseWebSession(message, out var access, out var refresh))
         {

@@ -67,8 +67,8 @@ public partial class UpdateOverlayControl : UserControl
 
                 case UpdateOutcome.Latest:
                     StatusText.Text = string.IsNullOrEmpty(result.Message)
-                        ? "当前已是最新版本（v1.8.12）"
-                        : $"{result.Message}（v1.8.12）";
+                        ? $"当前已是最新版本（v{AppInfo.VersionName}）"
+                        : $"{result.Message}（v{AppInfo.VersionName}）";
                     break;
 
                 case UpdateOutcome.NoChannel:

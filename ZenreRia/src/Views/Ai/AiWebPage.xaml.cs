@@ -76,9 +76,9 @@ public partial class AiWebPage : UserControl
             {
                 string? msg = null;
                 try { msg = e.TryGetWebMessageAsString(); } catch { }
-                if (msg == "solratra:refresh") _ = RefreshAndPushAsync();
-                else if (msg == "solratra:session-lost") _ = RepairAndPushAsync();
-                else if (msg == "solratra:logout") _ = LogoutFromPageAsync();
+                if (msg == CloudSessionBridge.RefreshMessage) _ = RefreshAndPushAsync();
+                else if (msg == CloudSessionBridge.SessionLostMessage) _ = RepairAndPushAsync();
+                else if (msg == CloudSessionBridge.LogoutMessage) _ = LogoutFromPageAsync();
                 else if (CloudWebWindow.TryParseWebSession(msg, out var access, out var refresh))
                     _ = AdoptAndPushAsync(access, refresh);
             };
