@@ -15,7 +15,7 @@ public static class WaveformSampler
 {
     private static readonly object _gate = new();
     private static readonly Dictionary<string, WaveformSample> _cache = new();
-    private static readonly LinkedList<string> _lru = new();
+    private static readonly LinkedList<string> _insertionOrder = new();
 
     public static Task<WaveformSample> LoadAsync(string path, IProgress<double>? progress, CancellationToken cancellationToken = default)
     {
@@ -95,12 +95,12 @@ public static class WaveformSampler
             {
                 _cache[key] = result;
                 // A key decoded twice keeps one node, so eviction drops no newer entry.
-                _lru.Remove(key);
-                _lru.AddLast(key);
-                while (_lru.Count > 8)
+                _insertionOrder.Remove(key);
+                _insertionOrder.AddLast(key);
+                while (_insertionOrder.Count > 8)
                 {
-                    var removed = _lru.First!.Value;
-                    _lru.RemoveFirst();
+                    var removed = _insertionOrder.First!.Value;
+                    _insertionOrder.RemoveFirst();
                     _cache.Remove(removed);
                 }
             }

@@ -1090,7 +1090,7 @@ public sealed class LibraryViewModel : BindableBase
         }
 
         var missing = new List<Song>();
-        var invalid = new List<Song>();
+        var broken = new List<Song>();
         var ok = 0;
         var unknown = 0;
 
@@ -1105,7 +1105,7 @@ public sealed class LibraryViewModel : BindableBase
                     if (_songs.FirstOrDefault(s => s.Id == id) is { } missingSong) missing.Add(missingSong);
                     break;
                 case SongHealth.Broken:
-                    if (_songs.FirstOrDefault(s => s.Id == id) is { } invalidSong) invalid.Add(invalidSong);
+                    if (_songs.FirstOrDefault(s => s.Id == id) is { } brokenSong) broken.Add(brokenSong);
                     break;
                 case SongHealth.Ok:
                     ok++;
@@ -1116,7 +1116,7 @@ public sealed class LibraryViewModel : BindableBase
             }
         }
 
-        HealthReport = new SongHealthReport(ids.Count, ok, unknown, missing, invalid, ids.ToList());
+        HealthReport = new SongHealthReport(ids.Count, ok, unknown, missing, broken, ids.ToList());
     }
 
     private void ApplyHealth(Guid id, SongHealth health)

@@ -428,7 +428,7 @@ namespace ZenreRia.Views
                 return;
             }
             var current = _previewReader.CurrentTime.TotalSeconds;
-            PreviewTimeText.Text = Fmt(current);
+            PreviewTimeText.Text = FormatSeconds(current);
             UpdatePlayhead(current);
             // Loops back to the preview start 50 ms before the limit. The timer only runs every 80
             // ms, so playback can pass the limit by up to about one tick before it jumps.
@@ -564,11 +564,11 @@ namespace ZenreRia.Views
 
         private void Refresh()
         {
-            StartLabel.Text = "从 " + FmtT(_start);
-            EndLabel.Text = "到 " + FmtT(_end);
+            StartLabel.Text = "从 " + FormatTenths(_start);
+            EndLabel.Text = "到 " + FormatTenths(_end);
             LengthLabel.Text = $"播放 {Math.Max(0, _end - _start):0.0} 秒";
-            StartValueText.Text = FmtT(_start);
-            EndValueText.Text = FmtT(_end);
+            StartValueText.Text = FormatTenths(_start);
+            EndValueText.Text = FormatTenths(_end);
             // Under 1 s of known length, all nudge and preview buttons stay disabled.
             var ready = _fileDuration >= 1;
             Start_Minus1.IsEnabled = ready;
@@ -589,7 +589,7 @@ namespace ZenreRia.Views
 
         private void UpdateHeader()
         {
-            DurationText.Text = $"整首 {Fmt(_fileDuration)}";
+            DurationText.Text = $"整首 {FormatSeconds(_fileDuration)}";
         }
 
         /// <summary>
@@ -597,7 +597,7 @@ namespace ZenreRia.Views
         /// </summary>
         private bool Trimmed => _fileDuration > 0 && (_start > 0.05 || _fileDuration - _end > 0.05);
 
-        private static string Fmt(double seconds)
+        private static string FormatSeconds(double seconds)
         {
             if (!double.IsFinite(seconds) || seconds < 0)
             {
@@ -611,7 +611,7 @@ namespace ZenreRia.Views
             return h > 0 ? $"{h}:{m:00}:{s:00}" : $"{m}:{s:00}";
         }
 
-        private static string FmtT(double seconds)
+        private static string FormatTenths(double seconds)
         {
             if (!double.IsFinite(seconds) || seconds < 0)
             {
