@@ -100,16 +100,16 @@ public partial class AiToolboxWindow : Window
 
     private void Navigate(string tag)
     {
-        var sel = (System.Windows.Media.Brush)Application.Current.Resources["RowSelectedFillBrush"];
-        var sec = (System.Windows.Media.Brush)Application.Current.Resources["SecondaryTextBrush"];
+        var selectedFill = (System.Windows.Media.Brush)Application.Current.Resources["RowSelectedFillBrush"];
+        var secondaryText = (System.Windows.Media.Brush)Application.Current.Resources["SecondaryTextBrush"];
         foreach (var (btn, key) in new[]
         {
             (NavMusic, "music"), (NavDoc, "document"), (NavImage, "image"), (NavTasks, "tasks"), (NavPoints, "points"),
         })
         {
             var on = key == tag;
-            btn.Background = on ? sel : System.Windows.Media.Brushes.Transparent;
-            btn.Foreground = on ? System.Windows.Media.Brushes.White : sec;
+            btn.Background = on ? selectedFill : System.Windows.Media.Brushes.Transparent;
+            btn.Foreground = on ? System.Windows.Media.Brushes.White : secondaryText;
             // NavBar lives inside the template, so it is only found once the template has been
             // applied.
             if (btn.Template?.FindName("NavBar", btn) is Border bar) bar.Visibility = on ? Visibility.Visible : Visibility.Hidden;
